@@ -141,7 +141,7 @@ public sealed class FileTransferClient : IDisposable
             _pending.TryRemove(id, out _);
             throw new FileTransferException("Bağlantı kapandı.");
         }
-        using CancellationTokenRegistration _ = _cts.Token.Register(() =>
+        using CancellationTokenRegistration reg = _cts.Token.Register(() =>
             tcs.TrySetException(new FileTransferException("Bağlantı kapandı.")));
         FtResponseMsg response = await tcs.Task.ConfigureAwait(false);
         // A reply with Ok false becomes an exception carrying the remote error text.
@@ -188,7 +188,7 @@ public sealed class FileTransferClient : IDisposable
                 download.Done.TrySetException(new FileTransferException("Bağlantı kapandı.")));
             // Caller cancellation fails the wait with OperationCanceledException. The remote side
             // is not told.
-            await using (CancellationTokenRegistration reg2 = ct.Register(() =>
+            using (CancellationTokenRegistration reg2 = ct.Register(() =>
                 download.Done.TrySetException(new OperationCanceledException())))
             {
                 FtResponseMsg response = await download.Done.Task.ConfigureAwait(false);
@@ -209,7 +209,7 @@ public sealed class FileTransferClient : IDisposable
 
     public async Task UploadAsync(string localPath, string remotePath, IProgress<long>? progress, CancellationToken ct)
     {
-        await using FileStream file = new(localPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
+        using FileStream file = new(localPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
         long size = file.Length;
         // The size is announced first, and the data is sent only after the remote side accepts the
         // upload.

@@ -11,8 +11,8 @@ namespace EvroNex.Viewer.Net;
 internal static partial class InputMapper
 {
     /// <summary>VK kodundan tarama kodu üretir (MAPVK_VK_TO_VSC ile).</summary>
-    [LibraryImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
-    private static partial uint MapVirtualKeyW(uint uCode, uint uMapType);
+    [DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
+    private static extern uint MapVirtualKeyW(uint uCode, uint uMapType);
 
     /// <summary>
     /// MapVirtualKey returns 0 when a key has no scan code translation.

@@ -95,10 +95,10 @@ public sealed partial class ViewerConnection : IAsyncDisposable
         catch (FingerprintChangedException fpe)
         {
             var decision = await onFingerprintChanged(fpe.Actual).ConfigureAwait(false);
-            // Every decision other than Abort retries, pinned to the fingerprint the user
+            // Every decision other than Reject retries, pinned to the fingerprint the user
             // accepted. If that second attempt also throws FingerprintChangedException, it
             // propagates and the user is not asked again.
-            if (decision == TrustDecision.Abort)
+            if (decision == TrustDecision.Reject)
                 throw new ConnectException("Bağlantı güvenlik nedeniyle iptal edildi.");
             // Yeniden dene: tamamı TAZE (yeni transport + handshake), kabul edilen parmak izi.
             return await ConnectOnceAsync(tasimaAc,

@@ -1,0 +1,3 @@
+namespace EvroNex.Viewer.Net;
+
+public sealed class FileTransferException(string message) : Exception(message);
