@@ -31,7 +31,7 @@ public sealed partial class ViewerConnection
             {
                 await conn.HandshakeAsync(expectedFingerprint, kimlik, access, viewerName, ct).ConfigureAwait(false);
             }
-            catch (Exception ex) when (ex is IOException or AuthenticationException or ProtocolException
+            catch (Exception ex) when (conn._relay && ex is IOException or AuthenticationException or ProtocolException
                                        && conn.RelayKapanisMesaji() is { } mesaj)
             {
                 throw new ConnectException(mesaj);

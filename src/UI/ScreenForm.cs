@@ -1,4 +1,6 @@
 using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
 using System.Windows.Forms;
 using EvroNex.Core.Protocol;
 using EvroNex.Viewer.Net;
@@ -23,7 +25,7 @@ internal sealed class ScreenForm : Form
         KeyPreview = true;
         _screen.FrameUpdated += () => Ui(Invalidate);
         _screen.LatencyUpdated += ms => Ui(() => Text = $"{_baslik} · {ms} ms");
-        _screen.ClipboardReceived += t => Ui(() => Clipboard.SetText(_sonPano = t));
+        _screen.ClipboardReceived += t => { if (t.Length > 0) Ui(() => Clipboard.SetText(_sonPano = t)); };
         _screen.Disconnected += reason => Ui(() =>
         {
             if (reason != null) MessageBox.Show(this, reason, Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -33,8 +35,10 @@ internal sealed class ScreenForm : Form
         Shown += (_, _) => { _baslik = Text; _screen.Start(); _ping.Start(); };
         Activated += (_, _) =>
         {
-            // Yerel panodaki metin, uzaktan gelen metin değilse gönderilir.
-            if (Clipboard.ContainsText() && Clipboard.GetText() is var t && t != _sonPano) _screen.SendClipboard(_sonPano = t);
+            // Yerel panodaki metin, uzaktan gelen metin değilse gönderilir. Pano başka bir programdayken
+            // okunamayabilir (Mono'da SerializationException); o zaman gönderilmez.
+            try { if (Clipboard.ContainsText() && Clipboard.GetText() is var t && t != _sonPano) _screen.SendClipboard(_sonPano = t); }
+            catch (Exception ex) when (ex is ExternalException or SerializationException) { }
         };
     }
 
