@@ -42,8 +42,9 @@ public sealed class ProtocolTests
     {
         var salt = new byte[16];
         RandomNumberGenerator.Create().GetBytes(salt);
-        var stored = Scram.StoredKey(Scram.SaltedPassword("123456", salt, 4096));
-        Assert.True(Scram.VerifyProof(stored, Scram.ClientProof(Scram.SaltedPassword("123456", salt, 4096), "c", "s"), "c", "s"));
+        var salted = Scram.SaltedPassword("123456", salt, 4096);
+        var stored = Scram.StoredKey(salted);
+        Assert.True(Scram.VerifyProof(stored, Scram.ClientProof(salted, "c", "s"), "c", "s"));
         Assert.False(Scram.VerifyProof(stored, Scram.ClientProof(Scram.SaltedPassword("123457", salt, 4096), "c", "s"), "c", "s"));
     }
 }

@@ -44,7 +44,7 @@ internal sealed class LicenseManager
     public bool NeedsRecheck => _kayit.Gecersiz || Gecen() is not { } g || g > RecheckInterval;
 
     // İleri tarihli bir onay (geri alınmış saat) hiç onay yokmuş sayılır.
-    private TimeSpan? Gecen() => _kayit.SonOnay is { } t && DateTime.UtcNow >= t ? DateTime.UtcNow - t : null;
+    private TimeSpan? Gecen() => _kayit.SonOnay is { } t && DateTime.UtcNow - t is var g && g >= TimeSpan.Zero ? g : null;
 
     public async Task<LicenseResult> DogrulaAsync(string token, string lisans)
     {

@@ -91,11 +91,11 @@ sealed record HostState(byte[] Salted, byte[] Salt, string Dir, string Pano)
 /// <summary>One viewer's session: authentication, then screen, input, clipboard and files.</summary>
 sealed class Session(Stream stream, HostState host)
 {
-    const int W = 320, H = 200, Tile = 64, Background = 0x2050A0;
+    const int W = 320, H = 200, Tile = 64, Columns = (W + Tile - 1) / Tile, Background = 0x2050A0;
     readonly MessageReader _reader = new(stream);
     readonly MessageWriter _writer = new(stream);
     readonly int[] _pixels = Enumerable.Repeat(Background, W * H).ToArray();
-    readonly bool[] _dirty = new bool[((W + Tile - 1) / Tile) * ((H + Tile - 1) / Tile)];
+    readonly bool[] _dirty = new bool[Columns * ((H + Tile - 1) / Tile)];
     readonly SemaphoreSlim _signal = new(0);
     OptionsMsg _options = OptionsMsg.Default;
     bool _acked = true, _screen;
@@ -239,11 +239,10 @@ sealed class Session(Stream stream, HostState host)
 
     void MarkDirty(int x, int y, int w, int h)
     {
-        int columns = (W + Tile - 1) / Tile;
         lock (this)
             for (int ty = Math.Max(0, y) / Tile; ty <= Math.Min(H - 1, y + h - 1) / Tile; ty++)
                 for (int tx = Math.Max(0, x) / Tile; tx <= Math.Min(W - 1, x + w - 1) / Tile; tx++)
-                    _dirty[ty * columns + tx] = true;
+                    _dirty[ty * Columns + tx] = true;
         _signal.Release();
     }
 
@@ -262,12 +261,11 @@ sealed class Session(Stream stream, HostState host)
                     delay = 1000 / _options.MaxFps;
                     if (!_acked || !_dirty.Contains(true)) continue;
                     var tiles = new List<(int, int, byte[])>();
-                    int columns = (W + Tile - 1) / Tile;
                     for (int i = 0; i < _dirty.Length; i++)
                     {
                         if (!_dirty[i]) continue;
                         _dirty[i] = false;
-                        int x = i % columns * Tile, y = i / columns * Tile;
+                        int x = i % Columns * Tile, y = i / Columns * Tile;
                         tiles.Add((x, y, Bmp(x, y, Math.Min(Tile, W - x), Math.Min(Tile, H - y))));
                     }
                     frame = FrameCodec.Encode(tiles);
