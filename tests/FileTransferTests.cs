@@ -49,4 +49,20 @@ public sealed class FileTransferTests(HostFixture host) : IClassFixture<HostFixt
         Assert.Equal(data.Length, up.Value);
         File.Delete(local);
     }
+
+    [Fact]
+    public async Task RequestAfterTheReadLoopFailedFailsToo()
+    {
+        // A listing over the read limit ends the read loop with a protocol error; the connection can still send.
+        var dir = Directory.CreateDirectory(Path.Combine(host.Dir, "cok"));
+        for (int i = 0; i < 1500; i++)
+            File.WriteAllText(Path.Combine(dir.FullName, i + new string('x', 200)), "");
+        await using var conn = await host.ConnectAsync();
+        using var ft = new FileTransferClient(conn);
+        ft.Start();
+        Assert.Equal("Bağlantı kesildi.", (await Assert.ThrowsAsync<FileTransferException>(() => ft.ListAsync("cok"))).Message);
+        var mkdir = ft.MkdirAsync("sonra");
+        Assert.Same(mkdir, await Task.WhenAny(mkdir, Task.Delay(5000)));
+        await Assert.ThrowsAsync<FileTransferException>(() => mkdir);
+    }
 }

@@ -69,8 +69,11 @@ public sealed class FileTransferClient : IDisposable
         }
         finally
         {
-            // This runs on every exit path, so no caller stays waiting after the loop ends.
+            // This runs on every exit path, so no caller stays waiting after the loop ends. Cancelling
+            // also fails requests issued later, as nobody reads their replies.
             FailAll(error ?? "Bağlantı kapandı.");
+            if (!_cts.IsCancellationRequested)
+                _cts.Cancel();
             Disconnected?.Invoke(error);
         }
     }
@@ -116,10 +119,10 @@ public sealed class FileTransferClient : IDisposable
             download.Received += payload.Length;
             download.Progress?.Report(download.Received);
         }
-        catch (IOException ex)
+        catch (Exception ex) when (ex is IOException or ObjectDisposedException)
         {
             // A local write failure ends the download with an error. Later frames still reach the
-            // same file.
+            // same file. A file already closed by a cancelled download only drops the frame.
             download.Done.TrySetException(new FileTransferException("Yerel dosyaya yazılamadı: " + ex.Message));
         }
     }
