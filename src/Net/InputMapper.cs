@@ -8,7 +8,7 @@ namespace EvroNex.Viewer.Net;
 /// Yerel tuş olaylarını uzak cihaza gönderilecek <see cref="KeyInput"/> birimlerine çevirir.
 /// Tarama kodu yerel klavye düzenine göre MapVirtualKey ile üretilir.
 /// </summary>
-internal static partial class InputMapper
+internal static class InputMapper
 {
     /// <summary>VK kodundan tarama kodu üretir (MAPVK_VK_TO_VSC ile).</summary>
     [DllImport("user32.dll", EntryPoint = "MapVirtualKeyW")]
