@@ -132,8 +132,7 @@ public sealed partial class ViewerConnection : IAsyncDisposable
         // reachable for disposal.
         conn._transportOwner = ws;   // bağlantı kurulana dek dispose ondan geçer
         await RelayClient.BaglanAsync(ws, relayUrl,
-            "/v2/baglan?hedef=" +
-            $"{RelayProtocol.NormalizeId(xdeskId)}", ct).ConfigureAwait(false);
+            $"/v2/baglan?hedef={RelayProtocol.NormalizeId(xdeskId)}", ct).ConfigureAwait(false);
         // The relay's close code is later read back from this RelayStream to build a readable
         // message.
         conn._transport = new RelayStream(ws);
