@@ -53,7 +53,7 @@ internal static class UzakKayit
     public static void Kaydet(string id, string ad, string parmakIzi, bool sifreIle)
     {
         using var _ = Kilit.EnterScope();
-                var l = Yukle();
+        var l = Yukle();
         var eski = l.FirstOrDefault(m => m.Id == id);
         l.RemoveAll(m => m.Id == id);
         // Keeps any saved password across reconnects and moves the entry to the end with a fresh
@@ -89,7 +89,7 @@ internal static class UzakKayit
     public static void SifreKaydet(string id, KayitliAnahtar anahtar)
     {
         using var _ = Kilit.EnterScope();
-                        var l = Yukle();
+        var l = Yukle();
         var i = l.FindIndex(m => m.Id == id);
         // A password is only attached to an existing entry; unknown ids are ignored.
         if (i < 0)
@@ -121,7 +121,7 @@ internal static class UzakKayit
     public static void Sil(string id)
     {
         using var _ = Kilit.EnterScope();
-                var l = Yukle();
+        var l = Yukle();
         if (l.RemoveAll(m => m.Id == id) > 0)
             Yaz(l);
     }
