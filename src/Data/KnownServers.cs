@@ -94,7 +94,7 @@ public sealed class KnownServers
             // Match order is Id, then name, then a host equal to the advertised name, then a host
             // equal to the seen address. The first hit wins.
             var entry = _entries.FirstOrDefault(e => e.Id == d.Info.Id)
-                     ?? _entries.FirstOrDefault(e => String.Equals(e.Name, d.Info.Name, StringComparison.OrdinalIgnoreCase))
+                     ?? _entries.FirstOrDefault(e => string.Equals(e.Name, d.Info.Name, StringComparison.OrdinalIgnoreCase))
                      ?? _entries.FirstOrDefault(e => string.Equals(e.Host, d.Info.Name, StringComparison.OrdinalIgnoreCase))
                      ?? _entries.FirstOrDefault(e => string.Equals(e.Host, addr, StringComparison.OrdinalIgnoreCase));
             if (entry is null)
