@@ -187,11 +187,11 @@ public sealed class FileTransferClient : IDisposable
         try
         {
             _conn.Writer.SendJson(MsgType.FtRequest, new FtRequestMsg(id, FtOp.Download, remotePath));
-            using CancellationTokenRegistration reg1 = _cts.Token.Register(() =>
+            using CancellationTokenRegistration closeReg = _cts.Token.Register(() =>
                 download.Done.TrySetException(new FileTransferException("Bağlantı kapandı.")));
             // Caller cancellation fails the wait with OperationCanceledException. The remote side
             // is not told.
-            using (CancellationTokenRegistration reg2 = ct.Register(() =>
+            using (CancellationTokenRegistration cancelReg = ct.Register(() =>
                 download.Done.TrySetException(new OperationCanceledException())))
             {
                 FtResponseMsg response = await download.Done.Task.ConfigureAwait(false);
