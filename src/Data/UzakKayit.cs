@@ -76,9 +76,9 @@ internal static class UzakKayit
         {
             // Entropy and scope must match those used in SifreKaydet, or decryption fails and null
             // is returned.
-            var kor = ProtectedData.Unprotect(Convert.FromBase64String(korunmus), Entropy,
+            var cozulmus = ProtectedData.Unprotect(Convert.FromBase64String(korunmus), Entropy,
                                               DataProtectionScope.CurrentUser);
-            return JsonSerializer.Deserialize<KayitliAnahtar>(kor);
+            return JsonSerializer.Deserialize<KayitliAnahtar>(cozulmus);
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException or JsonException)
         {
