@@ -49,12 +49,12 @@ public sealed partial class ViewerConnection : IAsyncDisposable
     /// </summary>
     public static Task<ViewerConnection> ConnectAsync(
         string host, int port, string? expectedFingerprint,
-        string password, AccessLevel access, string? viewerName,
+        string kod, AccessLevel access, string? viewerName,
         Func<string, Task<TrustDecision>> onFingerprintChanged,
         CancellationToken ct)
         => ConnectWithTrustAsync(
             (conn, c) => TcpAcAsync(conn, host, port, c),
-            expectedFingerprint, RelayKimlik.Kod(password), access, viewerName,
+            expectedFingerprint, RelayKimlik.Kod(kod), access, viewerName,
             onFingerprintChanged, ct);
 
     /// <summary>
