@@ -144,7 +144,7 @@ public sealed class FileTransferClient : IDisposable
             _pending.TryRemove(id, out _);
             throw new FileTransferException("Bağlantı kapandı.");
         }
-        using CancellationTokenRegistration reg = _cts.Token.Register(() =>
+        using CancellationTokenRegistration closeReg = _cts.Token.Register(() =>
             tcs.TrySetException(new FileTransferException("Bağlantı kapandı.")));
         FtResponseMsg response = await tcs.Task.ConfigureAwait(false);
         // A reply with Ok false becomes an exception carrying the remote error text.
